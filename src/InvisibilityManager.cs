@@ -785,14 +785,14 @@ public static class InvisibilityManager
                     continue;
                 if (!_remoteStates.TryGetValue(player.PlayerID.SmallID, out RemoteState? state))
                     continue;
-                if (!state.Invisible || state.ItemHiding == ItemHidingMode.Disabled)
+                if (!state.Invisible || state.ItemHiding == ItemHidingMode.Off)
                     continue;
 
                 RigManager? rigManager = player.RigRefs?.RigManager;
                 HashSet<ushort> props = new HashSet<ushort>();
                 CollectHeldProps(rigManager, props);
                 // Holstered items are added only in HeldAndHolstered mode. Held items are
-                // collected in every mode except Disabled.
+                // collected in every mode except Off.
                 if (state.ItemHiding == ItemHidingMode.HeldAndHolstered)
                     CollectHolsteredProps(player, rigManager, props);
                 ExpandCarriedProps(props);
