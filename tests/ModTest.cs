@@ -3,7 +3,11 @@ using System.IO;
 using System.Reflection;
 using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Interaction;
+using LabFusion.Entities;
+using LabFusion.Marrow.Extenders;
 using LabFusion.Network;
+using LabFusion.Player;
 using MelonLoader;
 using UnityEngine;
 
@@ -42,6 +46,8 @@ public abstract class ModTest : IDisposable
         BoneLib.Player.RightController = Right = new GameObject("Right Controller").AddComponent<BaseController>();
         Page.Root = new Page("Root");
         Mod = Load();
+        // Releases the stick edge that an earlier test may have left pressed.
+        Frame();
     }
 
     protected string Log => _log.ToString();
@@ -73,6 +79,39 @@ public abstract class ModTest : IDisposable
                 return found;
         }
         return null!;
+    }
+
+    protected static NetworkPlayer Remote(byte smallId, bool? invisible, string itemHiding = "HeldAndHolstered", bool isOwner = false)
+    {
+        NetworkPlayer player = NetworkPlayer.Register(new PlayerID(smallId), RigManager.Spawn("Remote " + smallId), isOwner);
+        if (invisible != null)
+            Publish(player, invisible.Value, itemHiding);
+        return player;
+    }
+
+    protected static void Publish(NetworkPlayer player, bool invisible, string itemHiding = "HeldAndHolstered")
+    {
+        player.PlayerID.Metadata.Metadata.TrySetMetadata("InvisibleTouch_ItemHiding", itemHiding);
+        player.PlayerID.Metadata.Metadata.TrySetMetadata(InvisibilityManager.MetadataKey, invisible.ToString());
+    }
+
+    /// <summary>
+    /// A networked prop with one grip and one renderer.
+    /// </summary>
+    protected static (NetworkEntity Entity, Renderer Renderer, Grip Grip) Prop(string name, Transform? parent = null)
+    {
+        MarrowEntity body = new GameObject(name).AddComponent<MarrowEntity>();
+        body.transform.parent = parent!;
+        NetworkEntity entity = new NetworkEntity();
+        new NetworkProp(entity, body);
+        Grip grip = body.gameObject.AddComponent<Grip>();
+        new GripExtender(entity, grip);
+        return (entity, body.gameObject.AddComponent<Renderer>(), grip);
+    }
+
+    protected static Renderer[] Renderers(Component root)
+    {
+        return root.GetComponentsInChildren<Renderer>(true);
     }
 
     public void Dispose()
