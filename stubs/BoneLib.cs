@@ -131,78 +131,56 @@ namespace BoneLib.BoneMenu
         }
     }
 
-    public class IntElement : Element
+    /// <summary>
+    /// An element whose value the player steps up or down, within its bounds.
+    /// </summary>
+    public abstract class ValueElement<T> : Element
     {
-        private readonly int _increment;
-        private readonly int _minValue;
-        private readonly int _maxValue;
-        private readonly Action<int> _callback;
+        private readonly Func<T, int, T> _step;
+        private readonly Action<T> _callback;
 
-        public IntElement(string name, int startValue, int increment, int minValue, int maxValue, Action<int> callback)
-            : base(name)
+        protected ValueElement(string name, T startValue, Func<T, int, T> step, Action<T> callback) : base(name)
         {
             Value = startValue;
-            _increment = increment;
-            _minValue = minValue;
-            _maxValue = maxValue;
+            _step = step;
             _callback = callback;
         }
 
-        public int Value { get; private set; }
+        public T Value { get; private set; }
 
         /// <summary>
-        /// Host calls: the player steps the value up or down by its increment, within its bounds.
+        /// Host calls: the player steps the value up or down by its increment, then it is reported.
         /// </summary>
         public void Increment()
         {
-            Step(_increment);
+            Step(1);
         }
 
         public void Decrement()
         {
-            Step(-_increment);
+            Step(-1);
         }
 
-        private void Step(int delta)
+        private void Step(int direction)
         {
-            Value = Math.Clamp(Value + delta, _minValue, _maxValue);
+            Value = _step(Value, direction);
             _callback(Value);
         }
     }
 
-    public class FloatElement : Element
+    public class IntElement : ValueElement<int>
     {
-        private readonly float _increment;
-        private readonly float _minValue;
-        private readonly float _maxValue;
-        private readonly Action<float> _callback;
+        public IntElement(string name, int startValue, int increment, int minValue, int maxValue, Action<int> callback)
+            : base(name, startValue, (value, direction) => Math.Clamp(value + direction * increment, minValue, maxValue), callback)
+        {
+        }
+    }
 
+    public class FloatElement : ValueElement<float>
+    {
         public FloatElement(string name, float startValue, float increment, float minValue, float maxValue, Action<float> callback)
-            : base(name)
+            : base(name, startValue, (value, direction) => Math.Clamp(value + direction * increment, minValue, maxValue), callback)
         {
-            Value = startValue;
-            _increment = increment;
-            _minValue = minValue;
-            _maxValue = maxValue;
-            _callback = callback;
-        }
-
-        public float Value { get; private set; }
-
-        public void Increment()
-        {
-            Step(_increment);
-        }
-
-        public void Decrement()
-        {
-            Step(-_increment);
-        }
-
-        private void Step(float delta)
-        {
-            Value = Math.Clamp(Value + delta, _minValue, _maxValue);
-            _callback(Value);
         }
     }
 }

@@ -270,7 +270,7 @@ namespace LabFusion.Entities
         }
 
         public ushort ID { get; internal set; }
-        public bool IsOwner { get; set; }
+        public bool IsOwner { get; }
         public bool IsRegistered { get; internal set; }
 
         public T GetExtender<T>() where T : class

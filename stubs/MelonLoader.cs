@@ -17,14 +17,10 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly)]
@@ -32,12 +28,7 @@ namespace MelonLoader
     {
         public MelonGameAttribute(string developer, string name)
         {
-            Developer = developer;
-            Name = name;
         }
-
-        public string Developer { get; }
-        public string Name { get; }
     }
 
     public abstract class MelonMod

@@ -28,10 +28,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
             _items = items;
         }
 
-        public int Length => _items.Length;
-
-        public T this[int index] => _items[index];
-
         public IEnumerator<T> GetEnumerator()
         {
             return ((IEnumerable<T>)_items).GetEnumerator();
@@ -43,7 +39,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         }
     }
 
-    public class Il2CppStructArray<T> : IEnumerable<T> where T : struct
+    public class Il2CppStructArray<T> where T : struct
     {
         private readonly T[] _items;
 
@@ -59,16 +55,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         internal T[] ToArray()
         {
             return (T[])_items.Clone();
-        }
-
-        public IEnumerator<T> GetEnumerator()
-        {
-            return ((IEnumerable<T>)_items).GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }
