@@ -142,7 +142,7 @@ namespace MelonLoader
             Identifier = identifier;
         }
 
-        public string Identifier { get; }
+        internal string Identifier { get; }
 
         /// <summary>
         /// Takes the value stored in the file when it converts to T, else the default.
@@ -177,7 +177,7 @@ namespace MelonLoader
             Identifier = identifier;
         }
 
-        public string Identifier { get; }
+        internal string Identifier { get; }
 
         internal abstract object BoxedValue { get; }
     }
