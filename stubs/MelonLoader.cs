@@ -127,9 +127,14 @@ namespace MelonLoader
             _categories.Clear();
         }
 
+        /// <summary>
+        /// A file that is not valid TOML holds no values, so every entry takes its default.
+        /// </summary>
         internal static TomlTable ReadFile()
         {
-            return File.Exists(FilePath) ? Toml.ToModel(File.ReadAllText(FilePath)) : new TomlTable();
+            return File.Exists(FilePath) && Toml.TryToModel(File.ReadAllText(FilePath), out TomlTable model, out _)
+                ? model
+                : new TomlTable();
         }
     }
 

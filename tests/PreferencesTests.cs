@@ -27,6 +27,10 @@ public class PreferencesTests : ModTest
         string saved = File.ReadAllText(MelonPreferences.FilePath);
         foreach (string line in new[] { "SelfView = \"Hidden\"", "ToggleButton = \"LeftStickClick\"", "ItemHiding = \"HeldAndHolstered\"", "CooldownSeconds = 60", "HapticStrength = 0.5" })
             Assert.Contains(line, saved);
+
+        Reload("SelfView = \"HandsOnly\"\nCooldownSeconds =\n");
+        Assert.Equal(SelfViewMode.FullBody, InvisibilityManager.SelfView);
+        Assert.Contains("CooldownSeconds = 5", File.ReadAllText(MelonPreferences.FilePath));
     }
 
     [Fact]
