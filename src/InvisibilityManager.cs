@@ -366,8 +366,8 @@ public static class InvisibilityManager
     private static bool TryReadDesired(NetworkPlayer player, out RemoteState state)
     {
         state = new RemoteState();
-        NetworkMetadata? m = player.PlayerID?.Metadata?.Metadata;
-        string? raw = m?.GetMetadata(MetadataKey);
+        NetworkMetadata? metadata = player.PlayerID?.Metadata?.Metadata;
+        string? raw = metadata?.GetMetadata(MetadataKey);
         if (raw == null)
             return false;   // nothing published -> nothing to apply
 
@@ -377,7 +377,7 @@ public static class InvisibilityManager
         bool.TryParse(raw, out invisible);
         state.Invisible = invisible;
 
-        string? itemRaw = m?.GetMetadata(ItemHidingMetadataKey);
+        string? itemRaw = metadata?.GetMetadata(ItemHidingMetadataKey);
         if (Enum.TryParse<ItemHidingMode>(itemRaw, out ItemHidingMode itemHiding) &&
             Enum.IsDefined(typeof(ItemHidingMode), itemHiding))
         {
@@ -772,7 +772,7 @@ public static class InvisibilityManager
     private static void ReconcileRemoteItemHides()
     {
         // Maps each prop id to the small id of the invisible player whose hide covers it.
-        Dictionary<ushort, byte> desiredVisible = new Dictionary<ushort, byte>();
+        Dictionary<ushort, byte> desiredHidden = new Dictionary<ushort, byte>();
 
         try
         {
@@ -807,7 +807,7 @@ public static class InvisibilityManager
                     // When two invisible players carry the same prop, the player scanned later
                     // overwrites the owner. The restore pass then sees a changed owner, restores
                     // the prop, and the apply pass hides it again under the new owner.
-                    desiredVisible[entityId] = player.PlayerID.SmallID;
+                    desiredHidden[entityId] = player.PlayerID.SmallID;
                 }
             }
         }
@@ -826,14 +826,14 @@ public static class InvisibilityManager
         {
             // A hidden prop is restored when it is no longer wanted, or when its owner changed. An
             // owner change resets the prop's renderer list before it is applied again.
-            if (!desiredVisible.TryGetValue(entityId, out byte owner) ||
+            if (!desiredHidden.TryGetValue(entityId, out byte owner) ||
                 _remoteItemHides[entityId].SmallId != owner)
             {
                 RestoreRemoteItemHide(entityId);
             }
         }
 
-        foreach (KeyValuePair<ushort, byte> pair in desiredVisible)
+        foreach (KeyValuePair<ushort, byte> pair in desiredHidden)
             ApplyRemoteItemHide(pair.Key, pair.Value);
     }
 
@@ -869,9 +869,9 @@ public static class InvisibilityManager
             HashSet<int> remembered = new HashSet<int>();
             foreach (Renderer existing in hide.DisabledRenderers)
             {
-                int eid = SafeInstanceId(existing);
-                if (eid != int.MinValue)
-                    remembered.Add(eid);
+                int rendererId = SafeInstanceId(existing);
+                if (rendererId != int.MinValue)
+                    remembered.Add(rendererId);
             }
 
             var renderers = marrowEntity.GetComponentsInChildren<Renderer>(true);
@@ -880,11 +880,11 @@ public static class InvisibilityManager
                 if (renderer == null || !renderer.enabled)
                     continue;
 
-                int rid = renderer.GetInstanceID();
-                if (!remembered.Contains(rid))
+                int rendererId = renderer.GetInstanceID();
+                if (!remembered.Contains(rendererId))
                 {
                     hide.DisabledRenderers.Add(renderer);
-                    remembered.Add(rid);
+                    remembered.Add(rendererId);
                 }
                 renderer.enabled = false;
             }
