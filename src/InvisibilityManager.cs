@@ -230,15 +230,15 @@ public static class InvisibilityManager
         if (_fusionHooksInitialized) return;
         _fusionHooksInitialized = true;
 
-        PlayerID.OnMetadataChangedEvent += (Action<PlayerID, string, string>)OnRemoteMetadataChanged;
-        PlayerID.OnMetadataRemovedEvent += (Action<PlayerID, string, string>)OnRemoteMetadataRemoved;
-        NetworkPlayer.OnNetworkPlayerRegistered += (Action<NetworkPlayer>)OnNetworkPlayerRegistered;
-        NetworkPlayer.OnNetworkRigCreated += (Action<NetworkPlayer, RigManager>)OnNetworkRigCreated;
-        LocalPlayer.OnApplyInitialMetadata += (Action)PublishLocalState;
-        MultiplayerHooking.OnPlayerLeft += (PlayerUpdate)OnPlayerLeft;
-        MultiplayerHooking.OnJoinedServer += (ServerEvent)OnJoinedServer;
-        MultiplayerHooking.OnDisconnected += (ServerEvent)OnDisconnected;
-        MultiplayerHooking.OnMainSceneInitialized += (UpdateEvent)OnMainSceneInitialized;
+        PlayerID.OnMetadataChangedEvent += OnRemoteMetadataChanged;
+        PlayerID.OnMetadataRemovedEvent += OnRemoteMetadataRemoved;
+        NetworkPlayer.OnNetworkPlayerRegistered += OnNetworkPlayerRegistered;
+        NetworkPlayer.OnNetworkRigCreated += OnNetworkRigCreated;
+        LocalPlayer.OnApplyInitialMetadata += PublishLocalState;
+        MultiplayerHooking.OnPlayerLeft += OnPlayerLeft;
+        MultiplayerHooking.OnJoinedServer += OnJoinedServer;
+        MultiplayerHooking.OnDisconnected += OnDisconnected;
+        MultiplayerHooking.OnMainSceneInitialized += OnMainSceneInitialized;
 
         PublishLocalState();
     }
@@ -371,10 +371,9 @@ public static class InvisibilityManager
         if (raw == null)
             return false;   // nothing published -> nothing to apply
 
-        bool invisible = false;
         // A failed parse leaves invisible as false, so unreadable text counts as visible while the
         // method still returns true.
-        bool.TryParse(raw, out invisible);
+        bool.TryParse(raw, out bool invisible);
         state.Invisible = invisible;
 
         string? itemRaw = metadata?.GetMetadata(ItemHidingMetadataKey);
@@ -874,8 +873,7 @@ public static class InvisibilityManager
                     remembered.Add(rendererId);
             }
 
-            var renderers = marrowEntity.GetComponentsInChildren<Renderer>(true);
-            foreach (Renderer renderer in renderers)
+            foreach (Renderer renderer in marrowEntity.GetComponentsInChildren<Renderer>(true))
             {
                 if (renderer == null || !renderer.enabled)
                     continue;
